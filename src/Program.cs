@@ -31,7 +31,7 @@ namespace TIC_Updater
             string mainAppName = "TextImageClicker.exe"; 
             string mainAppPath = Path.Combine(rootPath, mainAppName);
 
-            Console.WriteLine($"{GetMsg("Downloading")}");
+            Console.WriteLine(GetMsg("Downloading"));
 
             try
             {
@@ -41,7 +41,7 @@ namespace TIC_Updater
                 byte[] fileBytes = await client.GetByteArrayAsync(downloadUrl);
                 await File.WriteAllBytesAsync(tempZipPath, fileBytes);
 
-                Console.WriteLine($"{GetMsg("Refreshing")}");
+                Console.WriteLine(GetMsg("Refreshing"));
                 await Task.Delay(2000);
 
                 string fullRootPath = Path.GetFullPath(rootPath);
@@ -76,10 +76,10 @@ namespace TIC_Updater
                 if (File.Exists(tempZipPath))
                 {
                     File.Delete(tempZipPath);
-                    Console.WriteLine($"{GetMsg("Cleaned")}");
+                    Console.WriteLine(GetMsg("Cleaned"));
                 }
 
-                Console.WriteLine($"{GetMsg("Success")}");
+                Console.WriteLine(GetMsg("Success"));
                 
                 // BAŞARIYLA BİTTİ -> ANA PROGRAMI AÇ
                 if (File.Exists(mainAppPath))
@@ -96,7 +96,7 @@ namespace TIC_Updater
             {
                 Console.WriteLine($"{GetMsg("Error")}: {ex.Message}");
                 if (File.Exists(tempZipPath)) File.Delete(tempZipPath);
-                Console.WriteLine($"{GetMsg("PressKey")}");
+                Console.WriteLine(GetMsg("PressKey"));
                 Console.ReadLine();
             }
         }
